@@ -18,9 +18,10 @@ namespace DropBoxClient.Example
 			client.Auth();
 			foreach (String file in args)
 			{
+				String name = Path.GetFileName(file);
 				using (FileStream stream = File.OpenRead(file))
-					client.UploadStream(Path.GetFileName(file), stream);
-				Console.WriteLine(new StreamReader(client.DownloadStream(Path.GetFileName(file))).ReadToEnd());
+					client.UploadStream(name, stream);
+				Console.WriteLine(new StreamReader(client.DownloadStream(name)).ReadToEnd());
 			}
 		}
 	}
