@@ -101,7 +101,7 @@ namespace DropBoxClient
 		public void Auth()
 		{
 			// Auth does nothing once a client exists; if setup fails the client is reset so Auth
-			// can run again.
+			// can run again, and the error goes on to the caller.
 			if (_client == null)
 				try
 				{
@@ -110,7 +110,7 @@ namespace DropBoxClient
 					String url = _client.GetTokenAndBuildUrl("https://" + _redirectUrl);
 					_onAuth(url, _redirectUrl, GetAccessToken);
 				}
-				catch { _client = null; }
+				catch { _client = null; throw; }
 		}
 
 		protected void GetAccessToken()

@@ -66,7 +66,7 @@ namespace DropBoxClient.Tests
 			DropBoxClient client = DropBoxClient.Initialize<DropBoxClient>("localhost/", (url, redirectUrl, callback) => ++calls);
 			String address = Environment.GetEnvironmentVariable("DROPBOX_URL");
 			Environment.SetEnvironmentVariable("DROPBOX_URL", "http://localhost:1/");
-			client.Auth();
+			Assert.Throws<HttpRequestException>(() => client.Auth());
 			Environment.SetEnvironmentVariable("DROPBOX_URL", address);
 			Assert.Equal(0, calls);
 			client.Auth();
