@@ -162,8 +162,7 @@ namespace DropBoxClient
 		{
 			Wait();
 			// The whole file is read into memory before the stream is returned.
-			MemoryStream ms = new MemoryStream(_client.GetFile(path));
-			return ms;
+			return new MemoryStream(_client.GetFile(path));
 		}
 
 		#endregion Data transfer
