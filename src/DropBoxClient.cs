@@ -63,10 +63,9 @@ namespace DropBoxClient
 				lock (_lock)
 					if (_instance == null)
 					{
-						Type type = typeof(T);
 						// T must declare a non-public instance constructor taking (String,
 						// OnAuthDelegate), or GetConstructor returns null.
-						ConstructorInfo ctor = type.GetConstructor(
+						ConstructorInfo ctor = typeof(T).GetConstructor(
 							BindingFlags.NonPublic | BindingFlags.Instance, null,
 							new Type[] { typeof(String), typeof(OnAuthDelegate) }, null);
 						return _instance = (DropBoxClient)ctor.Invoke(new Object[] { redirectUrl, onAuth });
